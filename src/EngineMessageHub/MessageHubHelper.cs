@@ -75,7 +75,7 @@ public static class MessageHubHelper
     /// <summary>
     /// 广播任务更新
     /// </summary>
-    public static async Task SendTaskUpdateAsync(this IHubContext<MessageHub> hub, TaskModel task, string messageCode, params object[] objs)
+    public static async Task SendTaskUpdateAsync(this IHubContext<MessageHub> hub, TaskModel task, string messageCode = null, params object[] objs)
     {
         // A null code leaves task.Info as it was and still broadcasts the task.
         if (messageCode!=null)

@@ -3,15 +3,6 @@ namespace Engine.Application.Model;
 /// <summary>
 /// Member names are Chinese and are used as they stand.
 /// </summary>
-public enum TaskState
-{
-    未运行,
-    运行中,
-    已完成,
-    失败,
-    等待翻译
-}
-
 public enum VoiceExtractType
 {
     不使用,

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.SignalR;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
-using Q.Subtitle.Common.Request;
 
 namespace Engine.Application.Model;
 /// <summary>
@@ -31,7 +30,14 @@ public enum TaskState
     /// 未知 
     /// </summary>
     未知,
-   
+    /// <summary>
+    /// 失败
+    /// </summary>
+    失败,
+    /// <summary>
+    /// 未运行：新任务的状态，同 等待执行
+    /// </summary>
+    未运行 = 等待执行,
 }
 
 

@@ -23,7 +23,7 @@ public class SubtitleGenerate
         }
         else
         {
-            _savePath = Path.Combine(path, _task.FileName);
+            _savePath = Path.Combine(path, string.IsNullOrWhiteSpace(fileName) ? _task.FileName : fileName);
         }
         var count = 0;
         if (_task.IsOutputLanguage) count++;

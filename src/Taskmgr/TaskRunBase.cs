@@ -99,7 +99,7 @@ namespace Engine.Application.Taskmgr
             }
 
 
-            if (_task.VoiceExtractType == VoiceExtractType.快速提取)
+            if (_task.VoiceExtractType == VoiceExtractType.不使用)
             {
 
                 await StartExtractVoice();

@@ -1,7 +1,6 @@
 using Engine.Application.EngineMessageHub;
 using Engine.Application.Model;
 using Furion;
-using Furion.DependencyInjection;
 using Furion.DynamicApiController;
 using Furion.FriendlyException;
 using Furion.Localization;

@@ -1,7 +1,6 @@
 using Engine.Application.EngineMessageHub;
 using Engine.Application.Model;
 using Furion;
-using Furion.DependencyInjection;
 using Furion.DynamicApiController;
 using Furion.FriendlyException;
 using Furion.Localization;
@@ -31,7 +30,7 @@ namespace Engine.Application.Taskmgr
                 using (GPUEngine stWhisperEngine4GPU =
                     new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, new Action<sSegment>(async data =>
                     {
-                        var segment = new SegmentData(data.text, data.time.begin, data.time.end, 0, 0, 0, _task.SourceLanguage);
+                        var segment = new SegmentData(data.text, data.time.begin, data.time.end, 0, 0, 0, 0, _task.SourceLanguage, []);
                         await TaskCore.AddSubtitleAsync(_task, segment);
                         //进度条
                         _task.Progress = (int)(segment.End.TotalSeconds / _task.Duration.TotalSeconds * 100);

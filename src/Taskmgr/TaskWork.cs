@@ -52,7 +52,7 @@ namespace Engine.Application.Taskmgr
                         // Polls the queue once per second. While the core is stopped, no task is
                         // picked up.
                         await Task.Delay(1000);
-                        if(TaskCore.GetState() == TaskCoreState.Stop)
+                        if(TaskCore.GetState() == TaskCoreState.未运行)
                         {
                             continue;
                         }

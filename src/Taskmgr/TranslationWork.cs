@@ -1,6 +1,5 @@
 using Engine.Application.EngineMessageHub;
 using Engine.Application.Model; 
-using Q.Subtitle.Common.Request;
 using TaskCore = Engine.Application.Taskmgr.TaskCore;
 
 namespace Engine.Application.Taskmgr;
@@ -39,7 +38,7 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
         object[]? infoObjs = null;
         try
         {
-            new Speech.SubtitleGenerate(item).GenerateSubtitles();
+            new SubtitleGenerate(item).GenerateSubtitles();
             // Lines that gave up after retries are counted and reported to the client as a
             // warning, not as a failure.
             int count = item.ShowSubtitles.Where(i => i.State == SubtitleState.翻译出错).Count();
