@@ -110,7 +110,7 @@ namespace Engine.Application.Taskmgr
                 {
                     await StartExtractVoiceByPlugIn();
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not TaskException && ex is not TaskCanceledException)
                 {
                     throw new TaskException(L.Text["TaskInfo_Voic_ErrorMerge"], true, ex);
                 }

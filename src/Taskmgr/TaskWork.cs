@@ -48,10 +48,10 @@ namespace Engine.Application.Taskmgr
                 {
                     try
                     {
-                        TaskCore.SetLanguage();
                         // Polls the queue once per second. While the core is stopped, no task is
                         // picked up.
                         await Task.Delay(1000);
+                        TaskCore.SetLanguage();
                         if(TaskCore.GetState() == TaskCoreState.未运行)
                         {
                             continue;
