@@ -81,12 +81,12 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
                 {
                     break;
                 }
+                // Runs on every pass, before any early continue, so the thread culture follows the
+                // configured language even while translation is idle.
+                TaskCore.SetLanguage();
                 // One-second pause per pass. Without it an idle worker would spin on the task
                 // list.
                 await Task.Delay(1000);
-                // Runs on every pass, after the pause and before any early continue, so the thread
-                // culture follows the configured language even while translation is idle.
-                TaskCore.SetLanguage();
                 if (TaskCore.Config == null || TaskCore.TranslationState == TaskCoreState.未运行) continue;
                
                 var list = TaskCore.GetTasks().Where(i => (i.State == TaskState.等待执行 || i.State == TaskState.等待翻译 || i.State == TaskState.运行中)).ToList();
