@@ -91,10 +91,23 @@ public class EngineFixture : IAsyncLifetime
         return data.GetProperty("oldState").GetInt32() == oldState && data.GetProperty("newState").GetInt32() == newState;
     }
 
+    /// <summary>
+    /// get-media-info of a file, its errors in English.
+    /// </summary>
+    public async Task<T> MediaInfoAsync<T>(string path)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "api/task/get-media-info")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["filePath"] = path })
+        };
+        request.Headers.AcceptLanguage.ParseAdd("en");
+        var response = await Client.SendAsync(request);
+        return await response.Content.ReadFromJsonAsync<T>();
+    }
+
     public async Task<TaskModel> NewTaskAsync(string path, string from, string to)
     {
-        var response = await Client.PostAsync("api/task/get-media-info", new FormUrlEncodedContent(new Dictionary<string, string> { ["filePath"] = path }));
-        var info = await response.Content.ReadFromJsonAsync<TaskModel>();
+        var info = await MediaInfoAsync<TaskModel>(path);
         info.FilePath = path;
         info.SourceLanguage = from;
         info.ToLanguage = to;

@@ -11,33 +11,22 @@ namespace Engine.Tests;
 [Collection("engine")]
 public class SystemTests(EngineFixture engine)
 {
-    private async Task<JsonElement> MediaInfoAsync(string path)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "api/task/get-media-info")
-        {
-            Content = new FormUrlEncodedContent(new Dictionary<string, string> { ["filePath"] = path })
-        };
-        request.Headers.AcceptLanguage.ParseAdd("en");
-        var response = await engine.Client.SendAsync(request);
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
     [Fact]
     public async Task Media_info_describes_the_file_and_refuses_missing_or_silent_media()
     {
         var path = engine.Media("info.wav", "sine=duration=5");
-        var info = await MediaInfoAsync(path);
+        var info = await engine.MediaInfoAsync<JsonElement>(path);
         Assert.Equal(Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(path))), info.GetProperty("hash").GetString());
         Assert.InRange(info.GetProperty("durationMs").GetDouble(), 4950, 5050);
         Assert.Equal(new FileInfo(path).Length, info.GetProperty("fileSize").GetInt64());
         Assert.Equal("info.wav", info.GetProperty("fileName").GetString());
-        Assert.NotEqual(info.GetProperty("taskGuid").GetString(), (await MediaInfoAsync(path)).GetProperty("taskGuid").GetString());
+        Assert.NotEqual(info.GetProperty("taskGuid").GetString(), (await engine.MediaInfoAsync<JsonElement>(path)).GetProperty("taskGuid").GetString());
 
-        var missing = await MediaInfoAsync("/nowhere/a.mp3");
+        var missing = await engine.MediaInfoAsync<JsonElement>("/nowhere/a.mp3");
         Assert.False(missing.GetProperty("succeeded").GetBoolean());
         Assert.Equal("File not found: /nowhere/a.mp3", missing.GetProperty("errors").GetString());
 
-        var silent = await MediaInfoAsync(engine.Media("silent.mp4", "testsrc=duration=3:size=64x48"));
+        var silent = await engine.MediaInfoAsync<JsonElement>(engine.Media("silent.mp4", "testsrc=duration=3:size=64x48"));
         Assert.Equal("Cannot read the media info: the file has no audio or is shorter than 1 second", silent.GetProperty("errors").GetString());
     }
 
