@@ -63,7 +63,7 @@ namespace Engine.Application.Plugin
                 // running until it exits.
                 if (_CancellationToken.IsCancellationRequested)
                 {
-                    pro.Close();
+                    pro.Kill(true);
                     return;
                 }
                 Log.Information("e:" + e.Data);
@@ -73,7 +73,7 @@ namespace Engine.Application.Plugin
             {
                 if (_CancellationToken.IsCancellationRequested)
                 {
-                    pro.Close();
+                    pro.Kill(true);
                     return;
                 }
                 //进度  21%|███████████                 | 108.806/516.186 [02:27<09:00,  1.33seconds/s
@@ -144,6 +144,7 @@ namespace Engine.Application.Plugin
                 throw new ArgumentException();
             }
             _CancellationToken = token;
+            _currentIndex = 0;
             List<string> list = [];
             foreach (var item in filePath)
             {
@@ -151,8 +152,7 @@ namespace Engine.Application.Plugin
                 {
                     return list;
                 }
-                // The index is 1-based and is never reset, so reusing an instance carries the old
-                // count forward.
+                // The index is 1-based and restarts with each StartAsync call.
                 _currentIndex++;
                 _fileCount = filePath.Count;
                 var path = Run(item);

@@ -34,6 +34,7 @@ public class GPUEngine : IDisposable
 
     public void ChangFile(string language, string file, Action<sSegment> onSegment, CancellationToken cancelToken)
     {
+        _audioBuffer?.Dispose();
         _audioBuffer = _imf.loadAudioFile(file);
         _context.parameters.language = Library.languageFromCode(language).Value;
         _transcribeCallback = new Transcribe(onSegment, cancelToken);

@@ -186,7 +186,7 @@ public static class TaskCore
             if (task.SourceLanguage == task.ToLanguage)
             {
                 c.State = SubtitleState.已翻译;
-                c.Result = data.Text;
+                c.Result = text;
             }
             task.Subtitles.Add(c);
         }

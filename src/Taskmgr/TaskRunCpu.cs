@@ -92,7 +92,7 @@ namespace Engine.Application.Taskmgr
             {
                 throw tex;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not TaskException)
             {
                 throw new TaskException(L.Text["TaskInfo_ExtractSubtitleError", "CPU Mode,2"], true, ex);
             }

@@ -28,14 +28,14 @@ namespace Engine.Application.Taskmgr
             {
                 await Task.Delay(10);
                 using (GPUEngine stWhisperEngine4GPU =
-                    new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, new Action<sSegment>(async data =>
+                    new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, new Action<sSegment>(data =>
                     {
                         var segment = new SegmentData(data.text, data.time.begin, data.time.end, 0, 0, 0, 0, _task.SourceLanguage, []);
-                        await TaskCore.AddSubtitleAsync(_task, segment);
+                        TaskCore.AddSubtitleAsync(_task, segment).GetAwaiter().GetResult();
                         //进度条
                         _task.Progress = (int)(segment.End.TotalSeconds / _task.Duration.TotalSeconds * 100);
                         _extractOffset = segment.End;
-                        await MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task);
+                        MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task).GetAwaiter().GetResult();
                     }), TaskCore.CancelToken, TaskCore.Config.GpuName))
                 {
                     // The loop stops once at most 1 s remains, which is a looser end test than the
@@ -73,7 +73,7 @@ namespace Engine.Application.Taskmgr
             {
                 throw tex;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not TaskException)
             {
                 throw new TaskException(L.Text["TaskInfo_ExtractSubtitleError", "GPU Mode,2"], true, ex);
             }

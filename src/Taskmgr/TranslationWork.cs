@@ -101,7 +101,8 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
                 foreach (var item in list)
                 {
                     // Set per task so clients see the worker as running for as long as any queued
-                    // task is being processed.
+                    // task is being processed, unless a stop has been requested.
+                    if (TaskCore.TranslationState == TaskCoreState.停止中) break;
                     TaskCore.TranslationState = TaskCoreState.运行中;
                     await TaskCore.SendNoticeAsync();
                     int count = 0;
@@ -140,7 +141,7 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
     /// <param name="taskFile"></param>
     /// <param name="list"></param>
     /// <param name="res"></param>
-    private async void HandleTranslationListResult(TaskModel taskFile, List<SubtitleModel> list, Q.Subtitle.Common.Model.TranslationListResult res)
+    private async Task HandleTranslationListResult(TaskModel taskFile, List<SubtitleModel> list, Q.Subtitle.Common.Model.TranslationListResult res)
     {
         // Default pause between batches is 10 s. A "[wait]Ns" reply overrides it; for example
         // "[wait]30s" gives 30. A parse failure sets it to 0, which means no pause.
@@ -165,8 +166,8 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
             if (res.IsSuccess)
             {
                 // Results are matched to lines by index, so the server must return them in request
-                // order. A shorter list throws here.
-                replaceStr = res.ResultList?[i];
+                // order. A line past the end of a shorter list gets no result.
+                replaceStr = res.ResultList?.ElementAtOrDefault(i);
             }
             if (replaceStr != null)
             {
@@ -270,9 +271,7 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
         {
             ErrorCount += 1;
         }
-        // Not awaited (async void). Hub sends for the lines may still be running when the next
-        // batch is chosen.
-        HandleTranslationListResult(taskFile, translationList, res);
+        await HandleTranslationListResult(taskFile, translationList, res);
     }
     /// <summary>
     /// 字幕翻译

@@ -57,4 +57,24 @@ public class PluginTests(EngineFixture engine)
         Assert.Equal(TaskState.失败, last.State);
         Assert.StartsWith("Voice separation failed. Error Id:", last.Info);
     }
+
+    [Fact]
+    public async Task Stop_while_the_plugin_runs_ends_the_tool_and_keeps_the_task_to_run_again()
+    {
+        Server.IsPaid = true;
+        var dir = Directory.CreateDirectory(Path.Combine(engine.Dir, "endless")).FullName;
+        var voiceExe = Path.Combine(dir, "endless.sh");
+        File.WriteAllText(voiceExe, "#!/bin/sh\necho $$ > \"$0.pid\"\nwhile true; do echo ' 1%|          | 0.1/9.0 [00:01<01:30, 0.10seconds/s]' >&2; sleep 0.2; done\n");
+        File.SetUnixFileMode(voiceExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var task = await engine.NewTaskAsync(engine.Media("endless.mp3", "sine=duration=3"), "en", "en");
+        task.VoiceExtractType = VoiceExtractType.小模型;
+        Assert.Equal(1, await engine.StartAsync(PluginConfig(dir, voiceExe), task));
+        await engine.WaitNoticeAsync("TaskInfo", n => n.GetProperty("info").GetString()?.StartsWith("Separating the voice: 1%") == true);
+
+        var stop = engine.Client.PostAsync("api/task/stop", null);
+        await engine.WaitNoticeAsync("TaskCoreState", n => EngineFixture.CoreState(n, 2, 0), 10);
+        (await stop).EnsureSuccessStatusCode();
+        Assert.Equal(TaskState.运行中, engine.LastInfo(task).State);
+        Assert.False(Directory.Exists("/proc/" + File.ReadAllText(Path.Combine(dir, "plugin", "voice", "voice.exe.pid")).Trim()));
+    }
 }

@@ -1,4 +1,5 @@
 using Engine.Application.Model;
+using Microsoft.AspNetCore.Builder;
 using SubtitleServer;
 using Xunit;
 
@@ -124,5 +125,24 @@ public class TaskTests(EngineFixture engine)
         var next = await engine.NewTaskAsync(engine.Media("after.mp3", "sine=duration=3"), "en", "en");
         await engine.RunAsync(engine.Config(), next);
         Assert.Equal(TaskState.已完成, engine.LastInfo(next).State);
+    }
+
+    [Fact]
+    public async Task A_translation_answer_short_of_lines_fails_only_the_lines_it_lacks()
+    {
+        await using var server = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        server.MapPost("api/translation-v2/translation-list", () => new { StatusCode = 200, Succeeded = true, Data = new { IsSuccess = true, ResultList = new[] { "[fr] ONE" } } });
+        await server.StartAsync();
+        var task = await engine.NewTaskAsync(engine.Media("short.mp3", "sine=duration=4"), "en", "fr");
+        task.InitSubtitles = [Line(0, 1.5, "one"), Line(1.5, 3.2, "two")];
+        var config = engine.Config();
+        config.ServerBaseUrl = server.Urls.First() + "/";
+        await engine.RunAsync(config, task);
+
+        Assert.Contains(engine.Notices("Subtitle"), n => n.GetProperty("result").GetString() == "[fr] ONE");
+        Assert.Contains(engine.Notices("Subtitle"), n => n.GetProperty("state").GetInt32() == (int)SubtitleState.翻译出错);
+        var last = engine.LastInfo(task);
+        Assert.Equal(TaskState.已完成, last.State);
+        Assert.Equal("1 lines could not be translated", last.Info);
     }
 }
