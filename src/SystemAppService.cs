@@ -82,8 +82,8 @@ public class SystemAppService : IDynamicApiController
     public bool SaveSubtitle(SaveSubtitleRequest request)
     {
         request.Task.Subtitles = request.Task.InitSubtitles;
-        SubtitleGenerate extractor = new SubtitleGenerate(request.Task);
-        extractor.GenerateSubtitles(request.SavePath, request.FileName);
+        SubtitleGenerate generator = new SubtitleGenerate(request.Task);
+        generator.GenerateSubtitles(request.SavePath, request.FileName);
         return true;
     }
     /// <summary>

@@ -58,7 +58,7 @@ public static class MessageHubHelper
     /// <summary>
     /// 翻译状态
     /// </summary>
-    public static async Task SendTranslationStateAsync(this IHubContext<MessageHub> hub, TaskCoreState newState, int completeCount,int TotalCount)
+    public static async Task SendTranslationStateAsync(this IHubContext<MessageHub> hub, TaskCoreState newState, int completeCount,int totalCount)
     {
         await hub.Clients.All.SendAsync("Notice", new NoticeModel
         {
@@ -66,7 +66,7 @@ public static class MessageHubHelper
             {
                 NewState = newState,
                 CompleteCount = completeCount,
-                TotalCount = TotalCount
+                TotalCount = totalCount
             },
             Event = NoticeEvent.TranslationState
         });

@@ -69,9 +69,9 @@ public class TaskException : Exception
         // built.
         if (System.Globalization.CultureInfo.CurrentUICulture.Name != Taskmgr.TaskCore.Config.Language)
         {
-            var cuteueArHb = new System.Globalization.CultureInfo(Taskmgr.TaskCore.Config.Language);
-            System.Globalization.CultureInfo.CurrentUICulture = cuteueArHb;
-            System.Globalization.CultureInfo.CurrentCulture = cuteueArHb;
+            var culture = new System.Globalization.CultureInfo(Taskmgr.TaskCore.Config.Language);
+            System.Globalization.CultureInfo.CurrentUICulture = culture;
+            System.Globalization.CultureInfo.CurrentCulture = culture;
         }
         this.ErrorCode = ErrorCodes.Custom;
         this.IsLog = isLog;
@@ -88,9 +88,9 @@ public class TaskException : Exception
         //将线程系统设置与请求端区域进行一致
         if (System.Globalization.CultureInfo.CurrentUICulture.Name != Taskmgr.TaskCore.Config.Language)
         {
-            var cuteueArHb = new System.Globalization.CultureInfo(Taskmgr.TaskCore.Config.Language);
-            System.Globalization.CultureInfo.CurrentUICulture = cuteueArHb;
-            System.Globalization.CultureInfo.CurrentCulture = cuteueArHb;
+            var culture = new System.Globalization.CultureInfo(Taskmgr.TaskCore.Config.Language);
+            System.Globalization.CultureInfo.CurrentUICulture = culture;
+            System.Globalization.CultureInfo.CurrentCulture = culture;
         }
         this.ErrorCode = errorCode;
         this.IsLog = isLog;

@@ -18,7 +18,7 @@ namespace Engine.Application.Plugin
         private int _fileCount;
         private int _currentIndex;
 
-        private CancellationToken _CancellationToken;
+        private CancellationToken _cancellationToken;
         public PluginVoice(string modelName, Action<PluginVoiceProgress> onProgress)
         {
             _pluginPath = Path.Combine(TaskCore.Config.ModelDir, "plugin", "voice");
@@ -61,7 +61,7 @@ namespace Engine.Application.Plugin
             {
                 // Cancellation is only noticed when the tool prints a line. A silent process keeps
                 // running until it exits.
-                if (_CancellationToken.IsCancellationRequested)
+                if (_cancellationToken.IsCancellationRequested)
                 {
                     pro.Kill(true);
                     return;
@@ -71,7 +71,7 @@ namespace Engine.Application.Plugin
             };
             pro.ErrorDataReceived += (s, e) =>
             {
-                if (_CancellationToken.IsCancellationRequested)
+                if (_cancellationToken.IsCancellationRequested)
                 {
                     pro.Kill(true);
                     return;
@@ -143,7 +143,7 @@ namespace Engine.Application.Plugin
                 // the progress division.
                 throw new ArgumentException();
             }
-            _CancellationToken = token;
+            _cancellationToken = token;
             _currentIndex = 0;
             List<string> list = [];
             foreach (var item in filePath)

@@ -32,7 +32,7 @@ public class GPUEngine : IDisposable
         _audioBuffer = _imf.loadAudioFile(file);
     }
 
-    public void ChangFile(string language, string file, Action<sSegment> onSegment, CancellationToken cancelToken)
+    public void ChangeFile(string language, string file, Action<sSegment> onSegment, CancellationToken cancelToken)
     {
         _audioBuffer?.Dispose();
         _audioBuffer = _imf.loadAudioFile(file);
@@ -95,10 +95,10 @@ internal sealed class Transcribe : Callbacks
 
     protected override void onNewSegment(Context sender, int countNew)
     {
-        var txtNncoder = sender.results(eResultFlags.Tokens);
-        for (var i = txtNncoder.segments.Length - countNew; i < txtNncoder.segments.Length; i++)
+        var results = sender.results(eResultFlags.Tokens);
+        for (var i = results.segments.Length - countNew; i < results.segments.Length; i++)
         {
-            var seg = txtNncoder.segments[i];
+            var seg = results.segments[i];
             OnSegment?.Invoke(seg);
         }
     }

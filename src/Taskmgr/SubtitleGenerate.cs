@@ -88,36 +88,36 @@ public class SubtitleGenerate
 
     public void GenerateSubtitlesLRC(bool isSameName)
     {
-        var srtText = new StringBuilder();
+        var lrcText = new StringBuilder();
         if (_task.IsOutputLanguage)
         {
-            srtText.AppendLine();
+            lrcText.AppendLine();
             foreach (var subtitle in _task.ShowSubtitles)
             {
-                srtText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.Result}");
+                lrcText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.Result}");
             }
-            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : _task.ToLanguage)}.lrc"), srtText.ToString(), new UTF8Encoding(true));
+            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : _task.ToLanguage)}.lrc"), lrcText.ToString(), new UTF8Encoding(true));
         }
         if (_task.IsOriginalLanguage)
         {
-            srtText.Clear();
-            srtText.AppendLine();
+            lrcText.Clear();
+            lrcText.AppendLine();
             foreach (var subtitle in _task.ShowSubtitles)
             {
-                srtText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.OriginalText}");
+                lrcText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.OriginalText}");
             }
-            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : _task.SourceLanguage)}.lrc"), srtText.ToString(), new UTF8Encoding(true));
+            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : _task.SourceLanguage)}.lrc"), lrcText.ToString(), new UTF8Encoding(true));
         }
 
         if (_task.IsBilingualSubtitles)
         {
-            srtText.Clear();
-            srtText.AppendLine();
+            lrcText.Clear();
+            lrcText.AppendLine();
             foreach (var subtitle in _task.ShowSubtitles)
             {
-                srtText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.OriginalText}\\n{subtitle.Result}");
+                lrcText.AppendLine($"{LRCTimeFormat(subtitle.StartTime)} {subtitle.OriginalText}\\n{subtitle.Result}");
             }
-            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : "all")}.lrc"), srtText.ToString(), new UTF8Encoding(true));
+            File.WriteAllText(Path.ChangeExtension(_savePath, $"{(isSameName ? string.Empty : "all")}.lrc"), lrcText.ToString(), new UTF8Encoding(true));
         }
     }
 

@@ -144,7 +144,7 @@ namespace Engine.Application.Taskmgr
         /// <summary>
         /// 获取最大任务范围
         /// </summary>
-        protected TimeSpan _extractMaxDuration
+        protected TimeSpan ExtractMaxDuration
         {
             get
             {
@@ -180,7 +180,7 @@ namespace Engine.Application.Taskmgr
             // Consumes one chunk: it returns its start and length and moves _extractOffset and
             // _extractUnfinishedTime forward.
             TimeSpan start = _extractOffset;
-            TimeSpan dtTime = _extractMaxDuration;
+            TimeSpan dtTime = ExtractMaxDuration;
             if (_extractUnfinishedTime < dtTime)
             {
                 dtTime = _extractUnfinishedTime;
@@ -307,12 +307,12 @@ namespace Engine.Application.Taskmgr
             }
             // Only the 小模型 type uses the smaller separation model. Every other non-fast type uses
             // the larger one.
-            var PluginVoice = new Plugin.PluginVoice(_task.VoiceExtractType == VoiceExtractType.小模型 ? "hdemucs_mmi" : "htdemucs", async (p) =>
+            var pluginVoice = new Plugin.PluginVoice(_task.VoiceExtractType == VoiceExtractType.小模型 ? "hdemucs_mmi" : "htdemucs", async (p) =>
             {
                 //进度条
                 await MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task, "TaskInfo_Voice_Ing", p.TotalProgress, p.Speed);
             });
-            var result = await PluginVoice.StartAsync(filePath, TaskCore.CancelToken);
+            var result = await pluginVoice.StartAsync(filePath, TaskCore.CancelToken);
             if (TaskCore.CancelToken.IsCancellationRequested)
             {
                 throw new TaskCanceledException();

@@ -27,7 +27,7 @@ namespace Engine.Application.Taskmgr
             try
             {
                 await Task.Delay(10);
-                using (GPUEngine stWhisperEngine4GPU =
+                using (GPUEngine gpuEngine =
                     new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, new Action<sSegment>(data =>
                     {
                         var segment = new SegmentData(data.text, data.time.begin, data.time.end, 0, 0, 0, 0, _task.SourceLanguage, []);
@@ -55,7 +55,7 @@ namespace Engine.Application.Taskmgr
                         {
                             // Each call processes one chunk of the voice file, starting at
                             // offset.start for offset.duration.
-                            stWhisperEngine4GPU.Start(offset.start,offset.duration);
+                            gpuEngine.Start(offset.start,offset.duration);
                         }
                         catch (TaskCanceledException tex)
                         {

@@ -38,8 +38,8 @@ namespace Engine.Application.Taskmgr
                 throw Oops.Bah(ErrorCodes.File_404, filePath).WithData(filePath);
             }
             string hash = "";
-            TimeSpan? Duration = null;
-            Dictionary<string,string>? Tags= null;
+            TimeSpan? duration = null;
+            Dictionary<string,string>? tags= null;
 
             using (QuickFileMd5 quickFileMd5 = new QuickFileMd5(filePath))
             {
@@ -48,12 +48,12 @@ namespace Engine.Application.Taskmgr
                 hash = quickFileMd5.QuickMd5();
             }
             var result = FFMpegCore.FFProbe.Analyse(filePath);
-            Duration = result.Duration;
+            duration = result.Duration;
             //处理Tags
-            Tags = result.Format?.Tags;
+            tags = result.Format?.Tags;
             // Files shorter than 1 s or without any audio stream are rejected because there is
             // nothing to transcribe.
-            if(Duration?.TotalSeconds<1 || !result.AudioStreams.Any())
+            if(duration?.TotalSeconds<1 || !result.AudioStreams.Any())
             {
                 throw Oops.Bah(ErrorCodes.ReadMediaInfoError).WithData(filePath);
             }
@@ -63,7 +63,7 @@ namespace Engine.Application.Taskmgr
 
             // A fresh TaskGuid is issued on every call, so inspecting the same file twice gives
             // two different ids.
-            return new { Hash= hash, Duration= Duration, Tags= Tags, DurationMs= (Duration?.TotalMilliseconds??0), FileName=Path.GetFileName(filePath) ,FileSize= fileInfo.Length,TaskGuid= Guid.NewGuid().ToString("N")   };
+            return new { Hash= hash, Duration= duration, Tags= tags, DurationMs= (duration?.TotalMilliseconds??0), FileName=Path.GetFileName(filePath) ,FileSize= fileInfo.Length,TaskGuid= Guid.NewGuid().ToString("N")   };
         }
 
         /// <summary>
