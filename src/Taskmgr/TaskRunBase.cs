@@ -69,7 +69,6 @@ namespace Engine.Application.Taskmgr
             }
 
             _taskSw = Stopwatch.StartNew();
-            _taskSw.Start();
             _task.State = TaskState.运行中;
             await MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task);
 
@@ -286,7 +285,7 @@ namespace Engine.Application.Taskmgr
                 int split = 10;
                 var start = TimeSpan.FromMinutes(split * index);
                 index += 1;
-                var end = TimeSpan.FromMinutes(10 * (index));
+                var end = TimeSpan.FromMinutes(split * index);
                 filePath.Add(outPathFile);
                 FFMpegCore.FFMpegArguments
                 .FromFileInput(_task.FilePath, true, options => options.Seek(start).EndSeek(end))

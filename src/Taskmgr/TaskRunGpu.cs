@@ -28,7 +28,7 @@ namespace Engine.Application.Taskmgr
             {
                 await Task.Delay(10);
                 using (GPUEngine gpuEngine =
-                    new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, new Action<sSegment>(data =>
+                    new GPUEngine(_task.SourceLanguage, TaskCore.Config.ThreadCount, _task.GetVoicePath(), ModelPath, data =>
                     {
                         var segment = new SegmentData(data.text, data.time.begin, data.time.end, 0, 0, 0, 0, _task.SourceLanguage, []);
                         TaskCore.AddSubtitleAsync(_task, segment).GetAwaiter().GetResult();
@@ -36,7 +36,7 @@ namespace Engine.Application.Taskmgr
                         _task.Progress = (int)(segment.End.TotalSeconds / _task.Duration.TotalSeconds * 100);
                         _extractOffset = segment.End;
                         MessageHubHelper.SendTaskUpdateAsync(TaskCore.Hub, _task).GetAwaiter().GetResult();
-                    }), TaskCore.CancelToken, TaskCore.Config.GpuName))
+                    }, TaskCore.CancelToken, TaskCore.Config.GpuName))
                 {
                     // The loop stops once at most 1 s remains, which is a looser end test than the
                     // CPU loop uses.

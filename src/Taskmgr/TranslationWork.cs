@@ -72,7 +72,6 @@ public class TranslationWork(ILogger<TranslationWork> logger, IServiceScopeFacto
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         using var scope = _scopeFactory.CreateScope();
-        var _ = scope.ServiceProvider;
         while (true)
         {
             try
